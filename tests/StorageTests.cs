@@ -25,17 +25,21 @@ namespace JetBrains.Tests
             File.Delete(myPath);
         }
 
+        private IntPtr OpenFile(FileAccess access = FileAccess.ReadWrite)
+        {
+            myFile?.Dispose();
+            myFile = new FileStream(myPath, FileMode.Open, access);
+            return myFile.SafeFileHandle.DangerousGetHandle();
+        }
+
         private Storage Create()
         {
-            myFile = new FileStream(myPath, FileMode.Open, FileAccess.ReadWrite);
-            return Storage.Create(myFile.SafeFileHandle.DangerousGetHandle());
+            return Storage.Create(OpenFile());
         }
 
         private Storage Reopen(bool readOnly = false)
         {
-            myFile.Dispose();
-            myFile = new FileStream(myPath, FileMode.Open, readOnly ? FileAccess.Read : FileAccess.ReadWrite);
-            return Storage.Open(myFile.SafeFileHandle.DangerousGetHandle(), 0, readOnly);
+            return Storage.Open(OpenFile(readOnly ? FileAccess.Read : FileAccess.ReadWrite), 0, readOnly);
         }
 
         private static SectionData OpenData(Storage storage, Section section)
@@ -59,21 +63,15 @@ namespace JetBrains.Tests
         public void Storage_CreatedAfterOtherBytes_ReopensWritableAndReadOnly()
         {
             File.WriteAllText(myPath, "prefix");
-            myFile = new FileStream(myPath, FileMode.Open, FileAccess.ReadWrite);
-            using (var storage = Storage.Create(myFile.SafeFileHandle.DangerousGetHandle(), 6))
+            using (var storage = Storage.Create(OpenFile(), 6))
                 new SectionsList(storage).CreateSection(7, 1);
-            myFile.Dispose();
-            Assert.Equal("prefix", File.ReadAllText(myPath).Substring(0, 6));
-
-            myFile = new FileStream(myPath, FileMode.Open, FileAccess.Read);
-            using (var storage = Storage.Open(myFile.SafeFileHandle.DangerousGetHandle(), 6, true))
+            Assert.StartsWith("prefix", File.ReadAllText(myPath));
+            using (var storage = Storage.Open(OpenFile(FileAccess.Read), 6, true))
             {
                 Assert.True(storage.IsReadOnly());
                 Assert.Equal(7u, new SectionsList(storage).Single().Type);
             }
-            myFile.Dispose();
-            myFile = new FileStream(myPath, FileMode.Open, FileAccess.ReadWrite);
-            using (var storage = Storage.Open(myFile.SafeFileHandle.DangerousGetHandle(), 6))
+            using (var storage = Storage.Open(OpenFile(), 6))
                 Assert.False(storage.IsReadOnly());
         }
 
@@ -109,7 +107,7 @@ namespace JetBrains.Tests
             {
                 var list = new SectionsList(storage);
                 var header = list.CreateSection(1, 1).CreateHeader(storage, 8);
-                Assert.Equal(new byte[8], Read(header.data, 2).SelectMany(BitConverter.GetBytes));
+                Assert.Equal(new[] {0, 0}, Read(header.data, 2));
                 Write(header.data, 5, 6);
                 list.CreateSection(2, 1);
             }
@@ -218,9 +216,7 @@ namespace JetBrains.Tests
         public void Errors_BecomeExceptions()
         {
             File.WriteAllBytes(myPath, new byte[100]);
-            myFile = new FileStream(myPath, FileMode.Open, FileAccess.ReadWrite);
-            Assert.Throws<Exception>(() => Storage.Open(myFile.SafeFileHandle.DangerousGetHandle()));
-            myFile.Dispose();
+            Assert.Throws<Exception>(() => Reopen());
 
             using (var storage = Create())
             {
