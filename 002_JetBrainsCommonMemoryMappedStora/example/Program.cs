@@ -50,15 +50,17 @@ namespace Example
         var elements = new List<string>();
         using (var data = section.GetData(storage, true))
         {
+          uint size = data.Size;
+          int elementSize = data.ElementSize;
           // Each take returns at most one region's run.
-          for (uint offset = 0, count; offset < data.Size; offset += count)
+          for (uint offset = 0, count; offset < size; offset += count)
           {
-            count = data.Size - offset;
+            count = size - offset;
             var pointer = data.TakeMax(ref offset, ref count);
-            var bytes = new byte[count * data.ElementSize];
+            var bytes = new byte[count * elementSize];
             Marshal.Copy(pointer, bytes, 0, bytes.Length);
-            for (var i = 0; i < bytes.Length; i += data.ElementSize)
-              elements.Add(Convert.ToHexString(bytes, i, data.ElementSize));
+            for (var i = 0; i < bytes.Length; i += elementSize)
+              elements.Add(Convert.ToHexString(bytes, i, elementSize));
           }
         }
         Console.WriteLine("{0}section {1}: type {2}, version {3}, header [{4}], elements [{5}]", indent, section.Id,
