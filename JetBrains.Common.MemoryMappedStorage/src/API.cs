@@ -118,14 +118,10 @@ namespace JetBrains.Common.MemoryMappedStorage
       subfolder += ".dbg";
       var currentAssembly = typeof(MemoryMappedStorage).Assembly;
       var dllPath = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(currentAssembly.Location), subfolder), ApiDllName);
-      String msg;
-      var intPtr = LoadLibrary(dllPath);
-      if (intPtr == IntPtr.Zero)
+      if (LoadLibrary(dllPath) == IntPtr.Zero)
       {
-        msg = "Cannot load " + ApiDllName;
-        throw new Win32Exception(msg);
+        throw new Win32Exception("Cannot load " + ApiDllName);
       }
-
     }
   }
 
@@ -138,13 +134,13 @@ namespace JetBrains.Common.MemoryMappedStorage
     {
       if (err != IntPtr.Zero)
       {
-        MemoryMappedStorage.ErrorInfo s =
+        MemoryMappedStorage.ErrorInfo errorInfo =
                     (MemoryMappedStorage.ErrorInfo) Marshal.PtrToStructure(err, typeof (MemoryMappedStorage.ErrorInfo));
         // The message is copied out before the block is released, because releasing frees the
         // memory it points to.
-        string str = Marshal.PtrToStringAnsi(s.message);
+        string message = Marshal.PtrToStringAnsi(errorInfo.message);
         MemoryMappedStorage.MMSReleaseErrorInfo(err);
-        throw new Exception(str);
+        throw new Exception(message);
       }
     }
   }
