@@ -170,27 +170,27 @@ namespace JetBrains.Common.ElevationAgent.Impl
             var debugBehavior = host.GetOrCreate<ServiceDebugBehavior>();
 
             // ReSharper disable once AssignNullToNotNullAttribute
-            var uriX = RemoteAgentUtil.MakeNetNamedPipe(options.VirtualRoot.FullPath); // not null
+            var uri = RemoteAgentUtil.MakeNetNamedPipe(options.VirtualRoot.FullPath); // not null
 
-            var se1 = host.AddServiceEndpoint(
+            var serviceEndpoint = host.AddServiceEndpoint(
                 typeof(IAgentService),
                 new NetNamedPipeBinding("JetBrainsAgentBinding_NetNamedPipe"),
-                uriX);
-            var se2 = host.AddServiceEndpoint(
+                uri);
+            var mexEndpoint = host.AddServiceEndpoint(
                 typeof(IMetadataExchange),
                 MetadataExchangeBindings.CreateMexNamedPipeBinding(),
                 // ReSharper disable once AssignNullToNotNullAttribute
-                uriX.Combine("mex")); // not null
+                uri.Combine("mex")); // not null
 
             // With /t+, both the service and its metadata endpoint require the access token;
             // otherwise any local caller can connect.
             if (options.RequireToken)
             {
-                se1.Behaviors.Add(new ElevationEndpointBehavior());
-                se2.Behaviors.Add(new ElevationEndpointBehavior());
+                serviceEndpoint.Behaviors.Add(new ElevationEndpointBehavior());
+                mexEndpoint.Behaviors.Add(new ElevationEndpointBehavior());
             }
 
-            Console.WriteLine("Listening '{0}'", uriX);
+            Console.WriteLine("Listening '{0}'", uri);
 
             // HTTP metadata and help pages are switched off unless a URL was configured, because
             // the host has no HTTP base address to serve them from.
